@@ -7,6 +7,8 @@ using Ninject;
 using Ninject.Web.Common;
 using Proj.Models;
 
+[assembly: PreApplicationStartMethod(typeof(Proj.App_Start.NinjectWebCommon), "Start")]
+
 namespace Proj.App_Start
 {
     public static class NinjectWebCommon 
