@@ -299,6 +299,7 @@ namespace Proj.Controllers
         {
             return View();
         }
+        [ValidateInput(false)]
         public ViewResult verify()
         {
             string name = Request["UserName"];
