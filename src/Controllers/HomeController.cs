@@ -208,7 +208,7 @@ namespace Proj.Controllers
                 {
                     return View("upload");
                 }
-                file.SaveAs(Server.MapPath("~\\images\\" + fileName));
+                file.SaveAs(Server.MapPath("~/images/" + fileName));
                 string str = Request["Author"];
                 int ak = obj.getAid(str);
                 Book b = new Book();
@@ -260,7 +260,7 @@ namespace Proj.Controllers
                 {
                     return RedirectToAction("editBook", new { id = id });
                 }
-                file.SaveAs(Server.MapPath("~\\images\\" + fileName));
+                file.SaveAs(Server.MapPath("~/images/" + fileName));
                 string str = Request["Author"];
                 int ak = obj.getAid(str);
                 Book book = cx.Books.Find(id);

@@ -29,20 +29,11 @@ namespace Proj.Models
                 }
                 catch
                 {
-                    int j = 0;
-                    List<Author> a = b.Authors.ToList();
-                    // j ends as the Aid of the last author listed, or 0 when there are none, so an
-                    // empty table yields 1.
-                    foreach (Author k in a)
-                    {
-                        j = k.Aid;
-                    }
                     Author l = new Author();
                     l.Name = name;
                     b.Authors.Add(l);
                     b.SaveChanges();
-                    // The returned number comes from the list, not from the saved author.
-                    return j+1;   
+                    return l.Aid;
                 }
             }
         }
