@@ -64,7 +64,8 @@ public class ShopTests
     {
         var admin = new ShopTests();
         await admin.LogInAsAdmin();
-        Sql("SELECT nextval('\"Authors_Aid_seq\"')"); // a gap in the author ids, as a failed insert leaves
+        // Two authors, the second deleted: Aid 1 stands, and the author ids have a gap.
+        Sql("INSERT INTO \"Authors\" (\"Name\") VALUES (@p), (@p); DELETE FROM \"Authors\" WHERE \"Aid\" = (SELECT max(\"Aid\") FROM \"Authors\")", "Filler" + Run);
         await admin.Upload("Home/uploadImage", Alpha + ".png", Alpha, 1, 10);
         await admin.Upload("Home/uploadImage", Beta + ".png", Beta, 2, 20);
     });
@@ -168,5 +169,75 @@ public class ShopTests
         await Upload("Home/uploadImage", "o" + Run + ".png", "Omega" + Run, 3, 50);
         Assert.Contains("<h1>Admin</h1>", await Get("Home/deleteBook/" + await Bid("Omega" + Run)));
         Assert.DoesNotContain("Omega" + Run, await Get("Home/category1/3"));
+    }
+
+    [Fact]
+    public async Task CategoryListsItsOwnBooksAndBookPagesShowThem()
+    {
+        await books.Value;
+        string fiction = await Get("Home/category/1");
+        Assert.Contains(Alpha + " 10", fiction);
+        Assert.DoesNotContain(Beta, fiction);
+        int bid = await Bid(Alpha);
+        Assert.Contains("<h1>" + Alpha + "</h1>", await Get("Home/Detail/" + bid));
+        string buy = await Get("Home/Buy/" + bid);
+        Assert.Contains("<h1>" + Alpha + "</h1>", buy);
+        Assert.Contains("/Home/Cart/" + bid, buy);
+    }
+
+    [Fact]
+    public async Task SearchFindsBooksByTheStartOfTheirName()
+    {
+        await books.Value;
+        string found = await Get("Home/search?search=" + Alpha.Substring(0, Alpha.Length - 1));
+        Assert.Contains(Alpha, found);
+        Assert.DoesNotContain(Beta, found);
+        Assert.Equal(20, JsonDocument.Parse(await Get("Home/getItem?id=" + Beta)).RootElement.GetProperty("Price").GetInt32());
+        Assert.Equal("\"" + Beta + "\"", await Get("Home/searchpro?model=" + Beta));
+        Assert.Equal("false", await Get("Home/getItem?id=Nobody" + Run));
+        Assert.Equal("false", await Get("Home/searchpro?model=Nobody" + Run));
+    }
+
+    [Fact]
+    public async Task ItemPagesShowNamePriceAndImage()
+    {
+        await books.Value;
+        Assert.Contains("<h1>" + Beta + "</h1>\n<img src=\"/images/" + Beta + ".png\" />\n<p>20</p>", await Get("Home/det?data=" + Beta));
+        Assert.Contains("<h1>Ink</h1>\n<img src=\"/images/ink.png\" />\n<p>7</p>", await Get("Home/show_item?name=Ink&price=7&image=ink.png"));
+    }
+
+    [Fact]
+    public async Task AuthorsPageShowsTheFirstAuthorAndPlainPagesOpen()
+    {
+        await books.Value;
+        Assert.Contains("<p>" + Sql("SELECT \"Name\" FROM \"Authors\" WHERE \"Aid\" = 1") + "</p>", await Get("Home/getAuthors"));
+        Assert.Contains("<h1>Contact</h1>", await Get("Home/Contact"));
+        Assert.Contains("<h1>Subpage</h1>", await Get("Home/subpage"));
+    }
+
+    [Fact]
+    public async Task CartAddsRemovesAndBillsBooks()
+    {
+        await books.Value;
+        int alpha = await Bid(Alpha), beta = await Bid(Beta);
+        await Get("Home/logout"); // an empty cart, and the total back to 0
+        Assert.Contains("<h1>Bookshop</h1>", await Get("Home/Cart/" + alpha));
+        await Get("Home/Cart/" + alpha);
+        await Get("Home/Cart/" + beta);
+        string cart = await Get("Home/showcart");
+        Assert.Equal(3, cart.Split("Remove</a>").Length - 1);
+        Assert.Contains("Bill: 40", cart);
+        cart = await Get("Home/remove/" + alpha);
+        Assert.Equal(2, cart.Split("Remove</a>").Length - 1);
+        Assert.Contains("Bill: 30", cart);
+    }
+
+    [Fact]
+    public async Task CheckoutOrdersForASavedUserOnly()
+    {
+        await Post("Home/Add", "UserName", "dan" + Run, "Password", "pw");
+        Assert.Contains("/Home/order", await Get("Home/checkout"));
+        Assert.Contains("<h1>Your order is taken</h1>", await Post("Home/order", "UserName", "dan" + Run, "password", "pw"));
+        Assert.Contains("<h1>Order</h1>", await Post("Home/order", "UserName", "dan" + Run, "password", "wrong"));
     }
 }

@@ -182,7 +182,7 @@ namespace Proj.Controllers
         public ViewResult getAuthors()
         {
             var author = cx.Authors.Where(s => s.Aid==1).ToList();
-            return View();
+            return View(author);
         }
         public ViewResult upload()
         {
