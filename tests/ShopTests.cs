@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Npgsql;
 using Xunit;
 
-// Talks HTTP to the running shop; one class, so the tests run one after another (the cart total is static).
+// Talks HTTP to the running shop.
 public class ShopTests
 {
     static readonly string Shop = Environment.GetEnvironmentVariable("SHOP_URL") ?? "http://127.0.0.1:8080/";
@@ -220,7 +220,10 @@ public class ShopTests
     {
         await books.Value;
         int alpha = await Bid(Alpha), beta = await Bid(Beta);
-        await Get("Home/logout"); // an empty cart, and the total back to 0
+        // New sessions that never opened the home page; the other shopper's cart stays apart.
+        var other = new ShopTests();
+        Assert.Contains("Bill: 0", await other.Get("Home/remove/" + alpha));
+        await other.Get("Home/Cart/" + beta);
         Assert.Contains("<h1>Bookshop</h1>", await Get("Home/Cart/" + alpha));
         await Get("Home/Cart/" + alpha);
         await Get("Home/Cart/" + beta);

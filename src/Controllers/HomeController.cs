@@ -2,6 +2,7 @@ using Ninject;
 using Proj.Models;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -11,7 +12,7 @@ namespace Proj.Controllers
 {
     public class HomeController : Controller
     {
-        static int sum;
+        int sum { get { return (int)(Session["sum"] ?? 0); } set { Session["sum"] = value; } }
         MyDbEntities1 cx = new MyDbEntities1();
         IUserRepository obj;
         public HomeController(IUserRepository b)
@@ -65,8 +66,9 @@ namespace Proj.Controllers
 
             Book b = cx.Books.Find(ida);
 
-            List<Book> val = (List<Book>)Session["val"];
+            List<Book> val = (List<Book>)Session["val"] ?? new List<Book>();
             val.Add(b);
+            Session["val"] = val;
             sum = sum + b.Price;
             return View("index");
 
@@ -128,7 +130,7 @@ namespace Proj.Controllers
         public ActionResult remove(string id)
         {
             int ida = int.Parse(id);
-            List<Book> val = (List<Book>)Session["val"];
+            List<Book> val = (List<Book>)Session["val"] ?? new List<Book>();
             List<Book> val1 = new List<Book>();
             int x = 0;
             sum = 0;
@@ -304,7 +306,7 @@ namespace Proj.Controllers
         {
             string name = Request["UserName"];
             string passwd = Request["password"];
-            if (name.Equals("Lannerel") && passwd.Equals("<admin-password>"))
+            if (name.Equals(ConfigurationManager.AppSettings["AdminName"]) && passwd.Equals(ConfigurationManager.AppSettings["AdminPassword"]))
             {
                 Session["valid"] = "yes";
                 return View("admin");
@@ -346,6 +348,14 @@ namespace Proj.Controllers
             Session["val"] = null;
             sum =0;
             return RedirectToAction("index");
+        }
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                cx.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
     }
