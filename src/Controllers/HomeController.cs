@@ -14,22 +14,22 @@ namespace Proj.Controllers
     {
         int sum { get { return (int)(Session["sum"] ?? 0); } set { Session["sum"] = value; } }
         MyDbEntities1 cx = new MyDbEntities1();
-        IUserRepository obj;
-        public HomeController(IUserRepository b)
+        IUserRepository userRepository;
+        public HomeController(IUserRepository userRepository)
         {
-            obj = b;
+            this.userRepository = userRepository;
         }
         public ActionResult Add(User u)
         {
-            obj.save(u);
+            userRepository.save(u);
             return RedirectToAction("index");
         }
         public ActionResult index()
         {
             if (Session["val"] == null)
             {
-                List<Book> val = new List<Book>();
-                Session["val"] = val;
+                List<Book> cart = new List<Book>();
+                Session["val"] = cart;
             }
             if (Session["valid"] == ("yes"))
             {
@@ -66,9 +66,9 @@ namespace Proj.Controllers
 
             Book b = cx.Books.Find(ida);
 
-            List<Book> val = (List<Book>)Session["val"] ?? new List<Book>();
-            val.Add(b);
-            Session["val"] = val;
+            List<Book> cart = (List<Book>)Session["val"] ?? new List<Book>();
+            cart.Add(b);
+            Session["val"] = cart;
             sum = sum + b.Price;
             return View("index");
 
@@ -122,31 +122,31 @@ namespace Proj.Controllers
             if (Session["val"] != null)
             {
                 ViewBag.bill = sum;
-                List<Book> val = (List<Book>)Session["val"];
-                return View(val);
+                List<Book> cart = (List<Book>)Session["val"];
+                return View(cart);
             }
             return View("Contact");
         }
         public ActionResult remove(string id)
         {
             int ida = int.Parse(id);
-            List<Book> val = (List<Book>)Session["val"] ?? new List<Book>();
-            List<Book> val1 = new List<Book>();
-            int x = 0;
+            List<Book> cart = (List<Book>)Session["val"] ?? new List<Book>();
+            List<Book> kept = new List<Book>();
+            int removed = 0;
             sum = 0;
-            foreach (Book b in val)
+            foreach (Book b in cart)
             {
-                if (b.Bid != ida || x > 0)
+                if (b.Bid != ida || removed > 0)
                 {
-                    val1.Add(b);
+                    kept.Add(b);
                     sum = sum + b.Price;
                 }
                 else
                 {
-                    x++;
+                    removed++;
                 }
             }
-            Session["val"] = val1;
+            Session["val"] = kept;
             ViewBag.bill = sum;
             return RedirectToAction("showcart");
         }
@@ -212,7 +212,7 @@ namespace Proj.Controllers
                 }
                 file.SaveAs(Server.MapPath("~/images/" + fileName));
                 string str = Request["Author"];
-                int ak = obj.getAid(str);
+                int aid = userRepository.getAid(str);
                 Book b = new Book();
                 b.Edition = Request["Edition"];
                 b.Description = Request["Description"];
@@ -221,7 +221,7 @@ namespace Proj.Controllers
                 b.Category_Cid = int.Parse(Request["Category"]);
                 b.Name = Request["Name"];
                 b.Image = fileName;
-                b.Aid = ak;
+                b.Aid = aid;
                 b.Price = int.Parse(Request["Price"]);
                 cx.Books.Add(b);
                 cx.SaveChanges();
@@ -264,7 +264,7 @@ namespace Proj.Controllers
                 }
                 file.SaveAs(Server.MapPath("~/images/" + fileName));
                 string str = Request["Author"];
-                int ak = obj.getAid(str);
+                int aid = userRepository.getAid(str);
                 Book book = cx.Books.Find(id);
                 cx.Books.Remove(book);
                 Book b = new Book();
@@ -276,7 +276,7 @@ namespace Proj.Controllers
                 b.Category_Cid = int.Parse(Request["Category"]);
                 b.Name = Request["Name"];
                 b.Image = fileName;
-                b.Aid = ak;
+                b.Aid = aid;
                 b.Price = int.Parse(Request["Price"]);
                 cx.Books.Add(b);
                 cx.SaveChanges();

@@ -9,31 +9,31 @@ namespace Proj.Models
     {
         public void save(User u)
         {
-            using(MyDbEntities1 b=new MyDbEntities1())
+            using(MyDbEntities1 db=new MyDbEntities1())
             {
-                b.Users.Add(u);
-                b.SaveChanges();
+                db.Users.Add(u);
+                db.SaveChanges();
             }
         }
 
         public int getAid(string name)
         {
-            using (MyDbEntities1 b = new MyDbEntities1())
+            using (MyDbEntities1 db = new MyDbEntities1())
             {
                 // First throws when no author matches, so reaching the catch is how a missing name
                 // is handled.
                 try
                 {
-                    int i = b.Authors.First(x => x.Name.Equals(name)).Aid;
+                    int i = db.Authors.First(x => x.Name.Equals(name)).Aid;
                     return i;
                 }
                 catch
                 {
-                    Author l = new Author();
-                    l.Name = name;
-                    b.Authors.Add(l);
-                    b.SaveChanges();
-                    return l.Aid;
+                    Author author = new Author();
+                    author.Name = name;
+                    db.Authors.Add(author);
+                    db.SaveChanges();
+                    return author.Aid;
                 }
             }
         }
