@@ -28,8 +28,7 @@ namespace Proj.Controllers
         {
             if (Session["val"] == null)
             {
-                List<Book> cart = new List<Book>();
-                Session["val"] = cart;
+                Session["val"] = new List<Book>();
             }
             if (Session["valid"] == ("yes"))
             {
@@ -76,7 +75,7 @@ namespace Proj.Controllers
 
         public JsonResult getItem()
         {
-            var getitems = cx.Books.Where(x => x.Name.Equals(Request["id"])).Select(x => x).ToList();
+            var getitems = cx.Books.Where(x => x.Name.Equals(Request["id"])).ToList();
             if (getitems.Count() == 0)
             {
                 return Json(false, JsonRequestBehavior.AllowGet);
@@ -95,8 +94,7 @@ namespace Proj.Controllers
             var book = cx.Books.Where(x => x.Name.Equals(proname)).FirstOrDefault();
             if (book != null)
             {
-                var r = book.Name;
-                return Json(r, JsonRequestBehavior.AllowGet);
+                return Json(book.Name, JsonRequestBehavior.AllowGet);
             }
             else
                 return Json(false, JsonRequestBehavior.AllowGet);
@@ -233,7 +231,7 @@ namespace Proj.Controllers
         public ViewResult search()
         {
             string val = Request["search"];
-            List<Book> b = cx.Books.Where(x => x.Name.StartsWith(val)).Select(x=>x).ToList();
+            List<Book> b = cx.Books.Where(x => x.Name.StartsWith(val)).ToList();
             return View(b);
         }
         public ViewResult Detail(string id)

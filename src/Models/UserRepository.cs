@@ -24,8 +24,7 @@ namespace Proj.Models
                 // is handled.
                 try
                 {
-                    int i = db.Authors.First(x => x.Name.Equals(name)).Aid;
-                    return i;
+                    return db.Authors.First(x => x.Name.Equals(name)).Aid;
                 }
                 catch
                 {
